@@ -46,8 +46,8 @@ namespace School.Updater.Worker
 			}
 
 			// Second attempt after a longer wait, since the first delete fails silently while the
-			// old process still holds the file; any failure here leaves the old executable or
-			// none.
+			// old process still holds the file; a failure here stops the update with its error
+			// rather than extracting files for, and relaunching, an old or missing executable.
 			Thread.Sleep(3000);
 			try
 			{
@@ -61,6 +61,7 @@ namespace School.Updater.Worker
 			}
 			catch (Exception)
 			{
+				throw;
 			}
 
 			// Copy other library files

@@ -108,6 +108,17 @@ namespace School.Updater.Worker.Tests
 		}
 
 		[Fact]
+		public void StopsWhenTheNewExecutableCannotBeMoved()
+		{
+			Registry.LocalMachine.CreateSubKey(InstanceKey).Close();
+
+			Run(Store, _archive, Path.Combine(_root, "missing", "School.exe"), "/School.exe");
+
+			Assert.Equal("old", Read("lib.txt"));
+			Assert.False(File.Exists(Path.Combine(_root, "rules.txt")));
+		}
+
+		[Fact]
 		public void TouchesNothingWithTwoArguments()
 		{
 			Run(Store, _archive, _newExecutable);
