@@ -110,7 +110,7 @@ namespace School.Updater.Worker
 		private static void UnzipUpack(string upackFile, string targetDirectory)
 		{
 			var zip = new Zip();
-			zip.Upzip(upackFile, targetDirectory, true);
+			zip.Unzip(upackFile, targetDirectory, true);
 		}
 	}
 }

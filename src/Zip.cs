@@ -6,7 +6,7 @@ namespace School.Updater.Worker
 {
 	class Zip
 	{
-		public void Upzip(string zipFile, string targetDirectory, bool overwrite)
+		public void Unzip(string zipFile, string targetDirectory, bool overwrite)
 		{
 			//Read zip file
 			using (ZipFile zip = Ionic.Zip.ZipFile.Read(zipFile))
